@@ -1,0 +1,9 @@
+namespace garretec.cloud.io.Azure
+{
+	public class NullAzureConfiguration : AzureConfiguration
+	{
+		public NullAzureConfiguration()
+		{
+		}
+	}
+}

@@ -1,0 +1,9 @@
+namespace garretec.cloud.io.Azure
+{
+	public class NullAzureCredential : AzureCredential
+	{
+		public NullAzureCredential()
+		{
+		}
+	}
+}

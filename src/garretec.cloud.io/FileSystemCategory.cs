@@ -1,0 +1,7 @@
+namespace garretec.cloud.io
+{
+    public enum FileSystemCategory
+    {
+        Win, Cloud
+    }
+}

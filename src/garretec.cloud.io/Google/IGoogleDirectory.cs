@@ -1,0 +1,7 @@
+namespace garretec.cloud.io.Google
+{
+    public interface IGoogleDirectory : IDirectory
+    {
+        void Credentials(GoogleCredential credential, GoogleConfiguration configuration = null);
+    }
+}

@@ -1,0 +1,10 @@
+namespace garretec.cloud.io.Program
+{
+    internal enum Command
+    {
+        Help,
+        Version,
+        File,
+        Directory
+    }
+}
