@@ -1,0 +1,6 @@
+namespace garretec.cloud.io.AmazonS3
+{
+    public interface IS3Path : IPath
+    {
+    }
+}

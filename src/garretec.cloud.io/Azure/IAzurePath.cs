@@ -1,0 +1,6 @@
+namespace garretec.cloud.io.Azure
+{
+    public interface IAzurePath : IPath
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace garretec.cloud.io.Cloud
+{
+    public interface ICloudDirectory : IDirectory
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace garretec.cloud.io.Google
+{
+    public interface IGooglePath : IPath
+    {
+    }
+}

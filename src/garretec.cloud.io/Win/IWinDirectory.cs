@@ -1,0 +1,6 @@
+namespace garretec.cloud.io.Win
+{
+    public interface IWinDirectory : IDirectory
+    {
+    }
+}
