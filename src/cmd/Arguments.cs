@@ -104,6 +104,9 @@ namespace garretec.cloud.io.Program
             if (command == Command.Help)
                 return;
 
+            if (command == Command.Version)
+                Command = command;
+
 
             var enumSubcommandRes = Enum.TryParse(args.Skip(1).FirstOrDefault(), true, out Subcommand subcommand);
             if (!enumSubcommandRes)
