@@ -25,7 +25,7 @@ public abstract class JobTests
     protected virtual string Region => "";
     protected virtual string Bucket => null;
     protected abstract IFileSystem FileSystem();
-    protected virtual (string Cloud, string Bucket, string Key) Parsed(string path) => (null, null, path);
+    protected virtual string Cloud => null;
 
     protected (int Code, string Out, string Err) Run(params string[] args) => Cli.Run("", [.. args, .. Credentials]);
 
@@ -255,13 +255,14 @@ public abstract class JobTests
         var path = Folder + "/d/a.txt";
         var cloudPath = FileSystemFactory.Cloud(new NullS3Credential(), new S3Configuration(), new NullAzureCredential(),
             new AzureConfiguration(), new NullGoogleCredential(), new GoogleConfiguration()).Path;
-        var category = Parsed(path).Cloud == null ? FileSystemCategory.Win : FileSystemCategory.Cloud;
+        var category = Cloud == null ? FileSystemCategory.Win : FileSystemCategory.Cloud;
+        var parsed = Cloud == null ? (null, null, path) : (Cloud, Bucket, path[(Root.Length + 1)..]);
 
         Assert.Equal((Folder + "/d", "a.txt", path, category), (CPath.GetDirectoryName(path), CPath.GetFileName(path), CPath.Combine(Folder + "/d", "a.txt"), CPath.Category(path)));
         Assert.Equal((Folder + "/d", "a.txt", path, category), (cloudPath.GetDirectoryName(path), cloudPath.GetFileName(path), cloudPath.Combine(Folder + "/d", "a.txt"), cloudPath.Category(path)));
         CPath.Parse(path, out var cloud, out var bucket, out var key);
-        Assert.Equal(Parsed(path), (cloud, bucket, key));
+        Assert.Equal(parsed, (cloud, bucket, key));
         cloudPath.Parse(path, out cloud, out bucket, out key);
-        Assert.Equal(Parsed(path), (cloud, bucket, key));
+        Assert.Equal(parsed, (cloud, bucket, key));
     }
 }
