@@ -42,7 +42,7 @@ public class GoogleDirectory : IGoogleDirectory
         try
         {
             var googleCredential = global::Google.Apis.Auth.OAuth2.GoogleCredential.FromJson(credential.CredentialsJson);
-            _client = StorageClient.Create(googleCredential);
+            _client = new StorageClientBuilder { Credential = googleCredential, EmulatorDetection = EmulatorDetection.EmulatorOrProduction }.Build();
             _defaultBucket = credential.DefaultBucket;
         }
         catch
@@ -97,7 +97,7 @@ public class GoogleDirectory : IGoogleDirectory
         var files = GetFiles(sourcePath, "*", SearchOption.AllDirectories);
         foreach (var file in files)
         {
-            var path = file.ReplaceFirstOccurrence(sourcePath, destPath).Replace("/", "\\");
+            var path = file.ReplaceFirstOccurrence(sourcePath, destPath).Replace('/', Path.DirectorySeparatorChar);
             if (!IsWithinDirectory(destFullPath, path)) continue;
             GoogleFile.Download(file, path, true, _log, _defaultBucket, _client);
         }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Google;
+using Google.Api.Gax;
 using Google.Cloud.Storage.V1;
 
 namespace garretec.cloud.io.Google
@@ -72,7 +73,7 @@ namespace garretec.cloud.io.Google
             try
             {
                 var googleAuthentication = global::Google.Apis.Auth.OAuth2.GoogleCredential.FromJson(credential.CredentialsJson);
-                _client = StorageClient.Create(googleAuthentication);
+                _client = new StorageClientBuilder { Credential = googleAuthentication, EmulatorDetection = EmulatorDetection.EmulatorOrProduction }.Build();
                 _defaultBucket = credential.DefaultBucket;
             }
             catch
