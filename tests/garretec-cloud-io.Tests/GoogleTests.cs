@@ -1,0 +1,59 @@
+using garretec.cloud.io.AmazonS3;
+using garretec.cloud.io.Azure;
+using garretec.cloud.io.Cloud;
+using garretec.cloud.io.Google;
+using Xunit;
+
+namespace garretec.cloud.io.Tests;
+
+/// <summary>
+/// The jobs on GS paths, against the Cloud Storage stand-in that tests/run starts (STORAGE_EMULATOR_HOST),
+/// with the service-account file it makes (GO_CRED_FILE).
+/// </summary>
+public class GoogleJobTests : JobTests
+{
+    private const string BucketName = "bucket1";
+    private static readonly string CredFile = Environment.GetEnvironmentVariable("GO_CRED_FILE");
+
+    static GoogleJobTests()
+    {
+        var project = Environment.GetEnvironmentVariable("GO_PROJECT");
+        using var http = new HttpClient();
+        http.PostAsync(Environment.GetEnvironmentVariable("STORAGE_EMULATOR_HOST") + "/b?project=" + project, new StringContent($"{{\"name\": \"{BucketName}\"}}"))
+            .Result.EnsureSuccessStatusCode();
+    }
+
+    public GoogleJobTests() : base("GS://" + BucketName) { }
+
+    protected override string[] Credentials => ["/GoCredFile", CredFile];
+    protected override string Bucket => BucketName;
+    protected override string Cloud => "GS";
+
+    private static GoogleCredential Credential() => new() { CredentialsJson = File.ReadAllText(CredFile) };
+
+    protected override IFileSystem FileSystem() => FileSystemFactory.Google(Credential(), new GoogleConfiguration());
+
+    [Fact]
+    public void AMissingCredentialFileIsAskedFor()
+    {
+        var path = Write("asked.txt", "x");
+
+        var (code, output, _) = Cli.Run(CredFile + "\n", "File", "ReadText", "/File", path);
+
+        Assert.Equal((0, "Input GoCredFile: x"), (code, output));
+    }
+
+    [Fact]
+    public void FixedCloudFileSystemChoosesGoogleForAGoogleCredential()
+    {
+        var fixedFileSystem = new FixedCloudFileSystem(FileSystemFactory.Win(),
+            FileSystemFactory.S3(new NullS3Credential(), new S3Configuration()),
+            FileSystemFactory.Azure(new NullAzureCredential(), new AzureConfiguration()),
+            (IGoogleFileSystem)FileSystem(),
+            new NullS3Credential(), new NullAzureCredential(), Credential());
+        var path = Write("fixed.txt", "google");
+
+        Assert.Equal("google", fixedFileSystem.File.ReadAllText(path));
+        Assert.Equal(FileSystemCategory.Cloud, fixedFileSystem.Path.Category(path));
+    }
+}
