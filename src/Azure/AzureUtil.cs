@@ -291,7 +291,7 @@ namespace garretec.cloud.io.Azure
             }
             else if (searchPattern.EndsWith("*"))
             {
-                ret = inQuery.Where(x => (Path.GetFileName(x) ?? "").StartsWith(strippedSearchPattern));
+                ret = inQuery.Where(x => (Path.GetFileName(x.Replace("\\", "/")) ?? "").StartsWith(strippedSearchPattern));
             }
             else if (!searchPattern.Contains("*"))
             {

@@ -366,7 +366,7 @@ namespace garretec.cloud.io.Google
 
             if (searchPattern.EndsWith("*"))
             {
-                var where = inQuery.Where(x => (Path.GetFileName(x) ?? "").StartsWith(strippedSearchPattern));
+                var where = inQuery.Where(x => (Path.GetFileName(x.Replace("\\", "/")) ?? "").StartsWith(strippedSearchPattern));
                 return where;
                 //two*   //file name starts with two
             }
