@@ -201,7 +201,7 @@ public abstract class JobTests
         Assert.Equal([Folder + "/dir", Folder + "/dir/sub", Folder + "/other"],
             Out("Directory", "GetFolders", "/Folder", Folder, "/SearchOption", "AllDirectories").Order());
         Assert.Equal([Folder + "/dir/sub"],
-            Out("Directory", "GetFolders", "/Folder", Folder, "/SearchPattern", "*sub", "/SearchOption", "AllDirectories"));
+            Out("Directory", "GetFolders", "/Folder", Folder, "/SearchPattern", "s*", "/SearchOption", "AllDirectories"));
     }
 
     [Fact]
