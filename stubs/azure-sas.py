@@ -1,14 +1,14 @@
 #!/usr/bin/env python3
 """Prints an account SAS uri for azurite's dev account (blob service; service, container and object
 resources; every permission), for /AzSasUri. Usage: python3 stubs/azure-sas.py BLOB_ENDPOINT
-where BLOB_ENDPOINT is e.g. https://127.0.0.1:47012/devstoreaccount1/
+where BLOB_ENDPOINT is e.g. https://127.0.0.1:47012/devstoreaccount1/; the account's name and key
+come from AZ_ACCOUNT_NAME and AZ_ACCOUNT_KEY, which stubs/start exports.
 """
-import base64, hashlib, hmac, sys, urllib.parse
+import base64, hashlib, hmac, os, sys, urllib.parse
 from datetime import datetime, timedelta, timezone
 
-ACCOUNT = "devstoreaccount1"
-# azurite's published dev account key, the same for every azurite
-KEY = "Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw=="
+ACCOUNT = os.environ["AZ_ACCOUNT_NAME"]
+KEY = os.environ["AZ_ACCOUNT_KEY"]
 
 expiry = (datetime.now(timezone.utc) + timedelta(days=1)).strftime("%Y-%m-%dT%H:%M:%SZ")
 fields = {"sv": "2019-07-07", "ss": "b", "srt": "sco", "sp": "rwdlacup", "se": expiry, "spr": "https,http"}
