@@ -203,7 +203,14 @@ namespace garretec.cloud.io.Program
 
         public void Print(TextWriter writer)
         {
-            writer.WriteLine("args        : " + string.Join(" ", RawArgs));
+            var rawArgs = string.Join(" ", RawArgs);
+            if (!string.IsNullOrEmpty(S3SecretKey))
+                rawArgs = rawArgs.Replace(S3SecretKey, "xxxxx" + StringExtensions.TakeLast(S3SecretKey, 5));
+            if (!string.IsNullOrEmpty(AzAccountKey))
+                rawArgs = rawArgs.Replace(AzAccountKey, "xxxxx" + StringExtensions.TakeLast(AzAccountKey, 5));
+            if (!string.IsNullOrEmpty(AzSasUri))
+                rawArgs = rawArgs.Replace(AzSasUri, AzSasUri.MaskSasUri());
+            writer.WriteLine("args        : " + rawArgs);
             writer.WriteLine($"command     : {Command}");
 
             if (!string.IsNullOrEmpty(File))

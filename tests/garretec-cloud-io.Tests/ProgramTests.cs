@@ -53,6 +53,18 @@ public class ProgramTests
     }
 
     [Fact]
+    public void SecretsOnTheCommandLineAreMaskedInTheLog()
+    {
+        var (_, _, err) = Cli.Run("", "File", "Exists", "/File", "/nonexistent/a.txt", "/S3SecretKey", "s3-secret-value",
+            "/AzAccountKey:az-account-key", "/AzSasUri", "https://host/?sv=1&sig=sas-signature");
+
+        Assert.Contains("args        : File Exists", err);
+        Assert.DoesNotContain("s3-secret", err);
+        Assert.DoesNotContain("az-account", err);
+        Assert.DoesNotContain("sas-sig", err);
+    }
+
+    [Fact]
     public void AFailingJobExitsWithMinusOne()
     {
         var (code, _, err) = Cli.Run("", "File", "ReadText", "/File", "/nonexistent/dir/a.txt");
