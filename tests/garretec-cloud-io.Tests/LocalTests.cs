@@ -10,6 +10,25 @@ namespace garretec.cloud.io.Tests;
 public class LocalJobTests() : JobTests(Directory.CreateTempSubdirectory().FullName)
 {
     protected override IFileSystem FileSystem() => FileSystemFactory.Win();
+
+    [Fact]
+    public void DirectoryDownloadFromARelativeFolder()
+    {
+        Directory.CreateDirectory(Path.Combine(Local, "s", "sub", "s"));
+        File.WriteAllText(Path.Combine(Local, "s", "sub", "s", "f.txt"), "deep");
+
+        var current = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = Local;
+        try
+        {
+            Assert.Equal(0, Run("Directory", "Download", "/Source", "s", "/Destination", "d").Code);
+        }
+        finally
+        {
+            Environment.CurrentDirectory = current;
+        }
+        Assert.Equal("deep", File.ReadAllText(Path.Combine(Local, "d", "sub", "s", "f.txt")));
+    }
 }
 
 public class LocalLibraryTests

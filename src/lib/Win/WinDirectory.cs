@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using garretec.cloud.io.Framework;
 
 
 namespace garretec.cloud.io.Win
@@ -11,11 +12,11 @@ namespace garretec.cloud.io.Win
         public virtual void Download(string sourcePath, string destPath)
         {
             foreach (var dirPath in Directory.GetDirectories(sourcePath, "*", SearchOption.AllDirectories))
-                Directory.CreateDirectory(dirPath.Replace(sourcePath, destPath));
+                Directory.CreateDirectory(dirPath.ReplaceFirstOccurrence(sourcePath, destPath));
 
             foreach (var filePath in Directory.GetFiles(sourcePath, "*", SearchOption.AllDirectories))
             {
-                var destFile = filePath.Replace(sourcePath, destPath);
+                var destFile = filePath.ReplaceFirstOccurrence(sourcePath, destPath);
                 var destDir = Directory.GetParent(destFile).FullName;
                 if (!Directory.Exists(destDir))
                     Directory.CreateDirectory(destDir);
@@ -36,8 +37,9 @@ namespace garretec.cloud.io.Win
                 if (Directory.Exists(path))
                     Directory.Delete(path);
             }
-            catch
+            catch (IOException) when (Directory.EnumerateFileSystemEntries(path).Any())
             {
+                // a folder that is not empty stays without /Recursive, as it does on the clouds
             }
         }
 
@@ -48,8 +50,9 @@ namespace garretec.cloud.io.Win
                 if (Directory.Exists(path))
                     Directory.Delete(path, recursive);
             }
-            catch
+            catch (IOException) when (!recursive && Directory.EnumerateFileSystemEntries(path).Any())
             {
+                // a folder that is not empty stays without /Recursive, as it does on the clouds
             }
         }
 
