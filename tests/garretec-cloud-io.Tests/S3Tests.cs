@@ -1,4 +1,5 @@
 using Amazon.S3;
+using Amazon.S3.Model;
 using garretec.cloud.io.AmazonS3;
 using Xunit;
 
@@ -25,6 +26,18 @@ public class S3JobTests : JobTests
 
     protected override IFileSystem FileSystem() =>
         FileSystemFactory.S3(new S3Credential { AccessKey = "test", SecretKey = "secret" }, new S3Configuration { ServiceUrl = ServiceUrl });
+
+    [Fact]
+    public void DirectoryExistsPastTheFirstThousandKeys()
+    {
+        using var client = new AmazonS3Client("test", "secret", new AmazonS3Config { ServiceURL = ServiceUrl });
+        var key = Folder[(Root.Length + 1)..];
+        Task.WaitAll(Enumerable.Range(0, 1000).Select(i => client.PutObjectAsync(new PutObjectRequest
+            { BucketName = BucketName, Key = $"{key}/a/{i:D4}", ContentBody = "" })).ToArray());
+        Write("z/last.txt", "x");
+
+        Assert.Equal((1, "True"), (Run("Directory", "Exists", "/Folder", Folder + "/z") is var r ? (r.Code, r.Out) : default));
+    }
 
     [Fact]
     public void AMissingSecretKeyIsAskedFor()

@@ -49,20 +49,21 @@ namespace garretec.cloud.io.AmazonS3
             }
 
 
+            _readWriteTimeout = new TimeSpan(0, 0, 0, 0, _configuration.ReadWriteTimeoutMs);
+            _timeout = new TimeSpan(0, 0, 0, 0, _configuration.TimeoutMs);
+
             if (string.IsNullOrEmpty(credential.AccessKey))
             {
                 //no explicit credentials (e.g. instance credential) will be used by the SDK.
-                _client = new AmazonS3Client();
+                _client = new AmazonS3Client(new AmazonS3Config { Timeout = _timeout, ReadWriteTimeout = _readWriteTimeout });
             }
             else
             {
                 //Explicit credentials will be used to communicate with AWS
-                _client = new AmazonS3Client(credential.AccessKey, credential.SecretKey, new AmazonS3Config { ServiceURL = configuration.ServiceUrl });
+                _client = new AmazonS3Client(credential.AccessKey, credential.SecretKey, new AmazonS3Config { ServiceURL = configuration.ServiceUrl, Timeout = _timeout, ReadWriteTimeout = _readWriteTimeout });
             }
 
             _defaultBucket = credential.DefaultBucket;
-            _readWriteTimeout = new TimeSpan(0, 0, 0, _configuration.ReadWriteTimeoutMs);
-            _timeout = new TimeSpan(0, 0, 0, _configuration.TimeoutMs);
         }
 
         internal void LogCreds()
@@ -234,9 +235,9 @@ namespace garretec.cloud.io.AmazonS3
                     return;
                 }
 
-                var objects = await _client.ListObjectsAsync(bucket);
+                var objects = await S3Util.FindObjectsWhere(_client, bucket, x => x.Key.StartsWith(key + '/'));
 
-                result = objects.S3Objects.Any(x => x.Key.StartsWith(key + '/'));
+                result = objects.Any();
             });
 
 
@@ -418,8 +419,8 @@ namespace garretec.cloud.io.AmazonS3
 
                     foreach (var s3 in resp.S3Objects.Where(s3 => s3.Key.StartsWith(key)))
                     {
-                        if (s3.LastModified > result.CreationTimeUtc)
-                            result.CreationTimeUtc = s3.LastModified;
+                        if (s3.LastModified.ToUniversalTime() > result.CreationTimeUtc)
+                            result.CreationTimeUtc = s3.LastModified.ToUniversalTime();
                     }
 
                     nextContinuationToken = resp.S3Objects.Last().Key;

@@ -45,12 +45,12 @@ namespace garretec.cloud.io.AmazonS3
             if (string.IsNullOrEmpty(credential.AccessKey))
             {
                 //no explicit credentials (e.g. instance credential) will be used by the SDK.
-                _client = new AmazonS3Client();
+                _client = new AmazonS3Client(new AmazonS3Config { Timeout = TimeSpan.FromMilliseconds(configuration.TimeoutMs), ReadWriteTimeout = TimeSpan.FromMilliseconds(configuration.ReadWriteTimeoutMs) });
             }
             else
             {
                 //Explicit credentials will be used to communicate with AWS
-                _client = new AmazonS3Client(credential.AccessKey, credential.SecretKey, new AmazonS3Config { ServiceURL = configuration.ServiceUrl });
+                _client = new AmazonS3Client(credential.AccessKey, credential.SecretKey, new AmazonS3Config { ServiceURL = configuration.ServiceUrl, Timeout = TimeSpan.FromMilliseconds(configuration.TimeoutMs), ReadWriteTimeout = TimeSpan.FromMilliseconds(configuration.ReadWriteTimeoutMs) });
             }
 
             _defaultBucket = credential.DefaultBucket;
@@ -106,6 +106,9 @@ namespace garretec.cloud.io.AmazonS3
             BucketAndKey(sourceFileName, out var sourceBucket, out var sourceKey);
             BucketAndKey(destFileName, out var destBucket, out var destKey);
 
+            if (!overwrite && Exists(destFileName))
+                throw new IOException($"The file '{destFileName}' already exists.");
+
             AsyncContext.Run(async () =>
             {
                 await _client.CopyObjectAsync(new CopyObjectRequest
@@ -141,6 +144,9 @@ namespace garretec.cloud.io.AmazonS3
             LogCreds();
 
             BucketAndKey(destFileName, out var bucket, out var key);
+
+            if (!overwrite && Exists(destFileName))
+                throw new IOException($"The file '{destFileName}' already exists.");
 
             AsyncContext.Run(async () =>
             {
