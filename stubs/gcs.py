@@ -50,6 +50,12 @@ def object_resource(bucket, name, data, content_type):
             "selfLink": f"/b/{bucket}/o/{quote(name, safe='')}"}
 
 
+def condition_holds(objects, name, query):
+    """ifGenerationMatch names the generation the object must have now, 0 meaning that there is none."""
+    expected = query.get("ifGenerationMatch")
+    return expected is None or expected == (objects[name][0]["generation"] if name in objects else "0")
+
+
 class Handler(BaseHTTPRequestHandler):
     protocol_version = "HTTP/1.1"
 
@@ -69,6 +75,11 @@ class Handler(BaseHTTPRequestHandler):
     def not_found(self, what):
         self.reply(404, {"error": {"code": 404, "message": f"No such {what}",
                                    "errors": [{"domain": "global", "reason": "notFound", "message": f"No such {what}"}]}})
+
+    def condition_not_met(self):
+        message = "At least one of the pre-conditions you specified did not hold."
+        self.reply(412, {"error": {"code": 412, "message": message,
+                                   "errors": [{"domain": "global", "reason": "conditionNotMet", "message": message}]}})
 
     def body(self):
         data = self.rfile.read(int(self.headers.get("Content-Length") or 0))
@@ -123,6 +134,8 @@ class Handler(BaseHTTPRequestHandler):
                     return self.not_found("bucket")
                 upload_id = uuid.uuid4().hex
                 meta = json.loads(body or b"{}")
+                if not condition_holds(buckets[parts[4]]["objects"], meta["name"], query):
+                    return self.condition_not_met()
                 uploads[upload_id] = {"bucket": parts[4], "name": meta["name"], "type": meta.get("contentType"), "data": bytearray()}
                 location = f"http://{self.headers['Host']}/upload/storage/v1/b/{parts[4]}/o?uploadType=resumable&upload_id={upload_id}"
                 return self.reply(200, {}, {"Location": location})
@@ -130,6 +143,8 @@ class Handler(BaseHTTPRequestHandler):
                 source, dest = buckets.get(parts[1]), buckets.get(parts[6])
                 if source is None or dest is None or parts[3] not in source["objects"]:
                     return self.not_found("object")
+                if not condition_holds(dest["objects"], parts[8], query):
+                    return self.condition_not_met()
                 _, data = source["objects"][parts[3]]
                 resource = object_resource(parts[6], parts[8], data, source["objects"][parts[3]][0]["contentType"])
                 dest["objects"][parts[8]] = (resource, data)

@@ -44,6 +44,38 @@ public class GoogleJobTests : JobTests
     }
 
     [Fact]
+    public void AMalformedCredentialFileIsReported()
+    {
+        var bad = Path.Combine(Local, "bad.json");
+        File.WriteAllText(bad, "{not json");
+
+        var (code, _, err) = Cli.Run("", "File", "ReadText", "/File", Folder + "/a.txt", "/GoCredFile", bad);
+
+        Assert.Equal(-1, code);
+        Assert.Contains("Error deserializing JSON credential data", err);
+    }
+
+    [Fact]
+    public void AMemoryCredentialLeavesItsMutexFree()
+    {
+        var name = Guid.NewGuid().ToString("N");
+
+        Cli.Run("", "File", "ReadText", "/File", Folder + "/a.txt", "/GoCredFile", "mem:" + name);
+
+        var taken = false;
+        var other = new Thread(() =>
+        {
+            using var mutex = Mutex.OpenExisting(name + "mutex");
+            taken = mutex.WaitOne(0);
+            if (taken)
+                mutex.ReleaseMutex();
+        });
+        other.Start();
+        other.Join();
+        Assert.True(taken);
+    }
+
+    [Fact]
     public void FixedCloudFileSystemChoosesGoogleForAGoogleCredential()
     {
         var fixedFileSystem = new FixedCloudFileSystem(FileSystemFactory.Win(),

@@ -45,7 +45,7 @@ namespace garretec.cloud.io.Program
                 if (!Mutex.TryOpenExisting(name + "mutex", out m))
                 {
                     m = new Mutex(
-                        true//initialy locked
+                        false//not owned yet: WaitOne below takes it
                         , name + "mutex"
                         , out _
                     );
@@ -83,7 +83,7 @@ namespace garretec.cloud.io.Program
                 if (!Mutex.TryOpenExisting(name + "mutex", out m))
                 {
                     m = new Mutex(
-                        true//initialy locked
+                        false//not owned yet: WaitOne below takes it
                         , name + "mutex"
                         , out _
                     );

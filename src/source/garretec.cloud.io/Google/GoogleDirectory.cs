@@ -45,9 +45,10 @@ public class GoogleDirectory : IGoogleDirectory
             _client = new StorageClientBuilder { Credential = googleCredential, EmulatorDetection = EmulatorDetection.EmulatorOrProduction }.Build();
             _defaultBucket = credential.DefaultBucket;
         }
-        catch
+        catch (Exception e)
         {
             _client = null;
+            throw new GoogleApiException(string.Empty, "exception", e);
         }
     }
 

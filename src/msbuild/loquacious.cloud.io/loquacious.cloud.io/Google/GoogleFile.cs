@@ -39,7 +39,7 @@ namespace garretec.cloud.io.Google
 
                 // object names may contain slashes for fake directories, which are not created automatically, so create the directory before creating the file
                 var directory = Path.GetDirectoryName(destFileName) ?? "";
-                if (!Directory.Exists(directory))
+                if (directory != "" && !Directory.Exists(directory))
                 {
                     Directory.CreateDirectory(directory);
                 }
@@ -76,9 +76,10 @@ namespace garretec.cloud.io.Google
                 _client = new StorageClientBuilder { Credential = googleAuthentication, EmulatorDetection = EmulatorDetection.EmulatorOrProduction }.Build();
                 _defaultBucket = credential.DefaultBucket;
             }
-            catch
+            catch (Exception ex)
             {
                 _client = null;
+                throw new GoogleApiException("", "exception", ex);
             }
         }
 
@@ -96,7 +97,7 @@ namespace garretec.cloud.io.Google
                 destBucket = string.IsNullOrEmpty(destBucket) ? _defaultBucket : destBucket;
                 try
                 {
-                    _client.CopyObject(sourceBucket, sourceFile, destBucket, destinationFile);
+                    _client.CopyObject(sourceBucket, sourceFile, destBucket, destinationFile, overwrite ? null : new CopyObjectOptions { IfGenerationMatch = 0 });
                 }
                 catch (System.ArgumentException ex)
                 {
@@ -127,7 +128,7 @@ namespace garretec.cloud.io.Google
                 {
                     try
                     {
-                        _client.UploadObject(bucket, file, null, source);
+                        _client.UploadObject(bucket, file, null, source, overwrite ? null : new UploadObjectOptions { IfGenerationMatch = 0 });
                     }
                     catch (System.ArgumentException ex)
                     {

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
+using garretec.cloud.io.AmazonS3;
 using Microsoft.Azure.Storage.Blob;
 
 namespace garretec.cloud.io.Google
@@ -377,9 +379,8 @@ namespace garretec.cloud.io.Google
                 return new string[0];
             }
 
-            // a wild character only in the middle, e.g. two*three, is not filtered
-            var enumerable = inQuery.ToArray();
-            return enumerable;
+            // a wild character only in the middle, e.g. two*three: the file name matches the whole pattern
+            return inQuery.Where(x => Regex.IsMatch(Path.GetFileName(x.Replace("\\", "/")), S3Util.WildcardToRegex(searchPattern)));
         }
 
         public static string WinPathToGooglePath(string winPath, string initialPath)
