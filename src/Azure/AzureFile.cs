@@ -6,6 +6,7 @@ using Microsoft.Azure.Storage;
 using garretec.cloud.io.Framework;
 using System.Linq;
 using System.Collections.Generic;
+using System.Threading;
 using Nito.AsyncEx;
 using Microsoft.Azure.Storage.Auth;
 using Microsoft.Azure.Storage.Blob;
@@ -100,7 +101,7 @@ namespace garretec.cloud.io.Azure
             containerName = string.IsNullOrEmpty(containerName) ? defaultContainer : containerName;
             
             string dirName = Path.GetDirectoryName(destFileName) ?? "";
-            if (!Directory.Exists(dirName))
+            if (dirName != "" && !Directory.Exists(dirName))
             {
                 Directory.CreateDirectory(dirName);
             }
@@ -154,7 +155,17 @@ namespace garretec.cloud.io.Azure
             var destContainer = GetContainerReference(destContainerName);
             var dBlockBlob = destContainer.GetBlockBlobReference(blobNameDest);
 
-            AsyncContext.Run(async () => await dBlockBlob.StartCopyAsync(sBlockBlob));
+            AsyncContext.Run(async () => await dBlockBlob.StartCopyAsync(sBlockBlob, null, overwrite ? null : AccessCondition.GenerateIfNotExistsCondition(), null, null));
+
+            // the copy may go on on the server after it started; wait for its end
+            while (dBlockBlob.CopyState.Status == CopyStatus.Pending)
+            {
+                Thread.Sleep(500);
+                dBlockBlob.FetchAttributes();
+            }
+
+            if (dBlockBlob.CopyState.Status != CopyStatus.Success)
+                throw new StorageException($"copy {dBlockBlob.CopyState.Status}: {dBlockBlob.CopyState.StatusDescription}");
         }
 
         /// <inheritdoc />
@@ -176,7 +187,7 @@ namespace garretec.cloud.io.Azure
 
             var container = GetContainerReference(containerName);
             var blockBlob = container.GetBlockBlobReference(blobName);
-            AsyncContext.Run(async () => await blockBlob.UploadFromFileAsync(sourceFileName));
+            AsyncContext.Run(async () => await blockBlob.UploadFromFileAsync(sourceFileName, overwrite ? null : AccessCondition.GenerateIfNotExistsCondition(), null, null));
         }
 
         /// <inheritdoc />
@@ -286,7 +297,7 @@ namespace garretec.cloud.io.Azure
             AsyncContext.Run(async () => await blockBlob.FetchAttributesAsync());
             
             FsFileInfo info = new FsFileInfo();
-            info.CreationTimeUtc = blockBlob.Properties.LastModified.HasValue ? blockBlob.Properties.LastModified.GetValueOrDefault().DateTime.ToUniversalTime() : DateTime.Now.ToUniversalTime();
+            info.CreationTimeUtc = blockBlob.Properties.LastModified.HasValue ? blockBlob.Properties.LastModified.GetValueOrDefault().UtcDateTime : DateTime.Now.ToUniversalTime();
             info.FullName = AzureUtil.WinPathToAzurePath(AzureUtil.ToWinRelativePath(blockBlob), fileName);
             info.Length = blockBlob.Properties.Length;
 

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
+using garretec.cloud.io.AmazonS3;
 using garretec.cloud.io.Framework;
 using Microsoft.Azure.Storage.Blob;
 
@@ -299,7 +301,7 @@ namespace garretec.cloud.io.Azure
             }
             else
             {
-                ret = inQuery.ToArray();
+                ret = inQuery.Where(x => Regex.IsMatch(Path.GetFileName(x.Replace("\\", "/")), S3Util.WildcardToRegex(searchPattern)));
             }
 
             return ret;

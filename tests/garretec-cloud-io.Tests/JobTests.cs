@@ -11,6 +11,13 @@ namespace garretec.cloud.io.Tests;
 /// </summary>
 public abstract class JobTests
 {
+    static JobTests()
+    {
+        // GetInfo prints UTC on any machine: run the jobs where local time is not UTC
+        Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+        TimeZoneInfo.ClearCachedData();
+    }
+
     protected JobTests(string root)
     {
         Root = root;
@@ -97,19 +104,24 @@ public abstract class JobTests
 
         var lines = Out("File", "GetInfo", "/File", path);
 
-        Assert.True(DateTime.Parse(lines[0]) > DateTime.UtcNow.AddHours(-1));
+        Assert.InRange(DateTime.Parse(lines[0]), DateTime.UtcNow.AddHours(-1), DateTime.UtcNow.AddMinutes(1));
         Assert.Equal([path, "5"], lines[1..]);
     }
 
     [Fact]
-    public void FileCopy()
+    public void FileCopyHonoursOverwrite()
     {
         var source = Write("c/src.txt", "copied");
         var dest = Folder + "/c/dest.txt";
 
         Assert.Equal(0, Run("File", "Copy", "/Source", source, "/Destination", dest).Code);
-
         Assert.Equal("copied", Run("File", "ReadText", "/File", dest).Out);
+
+        Write("c/src.txt", "again");
+        Assert.Equal(-1, Run("File", "Copy", "/Source", source, "/Destination", dest).Code);
+        Assert.Equal("copied", Run("File", "ReadText", "/File", dest).Out);
+        Assert.Equal(0, Run("File", "Copy", "/Source", source, "/Destination", dest, "/Overwrite").Code);
+        Assert.Equal("again", Run("File", "ReadText", "/File", dest).Out);
     }
 
     [Fact]
@@ -126,18 +138,35 @@ public abstract class JobTests
         Assert.Equal("first", File.ReadAllText(dest));
         Assert.Equal(0, Run("File", "Download", "/Source", source, "/Destination", dest, "/Overwrite").Code);
         Assert.Equal("second", File.ReadAllText(dest));
+
+        var current = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = Local;
+        try
+        {
+            Assert.Equal(0, Run("File", "Download", "/Source", source, "/Destination", "bare.txt").Code);
+        }
+        finally
+        {
+            Environment.CurrentDirectory = current;
+        }
+        Assert.Equal("second", File.ReadAllText(Path.Combine(Local, "bare.txt")));
     }
 
     [Fact]
-    public void FileUpload()
+    public void FileUploadHonoursOverwrite()
     {
         var source = Path.Combine(Local, "up.txt");
         File.WriteAllText(source, "uploaded");
         var dest = Folder + "/u/up.txt";
 
         Assert.Equal(0, Run("File", "Upload", "/Source", source, "/Destination", dest).Code);
-
         Assert.Equal("uploaded", Run("File", "ReadText", "/File", dest).Out);
+
+        File.WriteAllText(source, "again");
+        Assert.Equal(-1, Run("File", "Upload", "/Source", source, "/Destination", dest).Code);
+        Assert.Equal("uploaded", Run("File", "ReadText", "/File", dest).Out);
+        Assert.Equal(0, Run("File", "Upload", "/Source", source, "/Destination", dest, "/Overwrite").Code);
+        Assert.Equal("again", Run("File", "ReadText", "/File", dest).Out);
     }
 
     [Fact]
@@ -187,7 +216,7 @@ public abstract class JobTests
 
         var lines = Out("Directory", "GetInfo", "/Folder", Folder + "/i");
 
-        Assert.True(DateTime.Parse(lines[0]) > DateTime.UtcNow.AddHours(-1));
+        Assert.InRange(DateTime.Parse(lines[0]), DateTime.UtcNow.AddHours(-1), DateTime.UtcNow.AddMinutes(1));
         Assert.Equal(Folder + "/i", lines[1]);
     }
 
@@ -213,6 +242,7 @@ public abstract class JobTests
 
         Assert.Equal([Folder + "/a.txt", Folder + "/b.log"], Out("Directory", "GetFiles", "/Folder", Folder).Order());
         Assert.Equal([Folder + "/a.txt"], Out("Directory", "GetFiles", "/Folder", Folder, "/SearchPattern", "*.txt"));
+        Assert.Equal([Folder + "/a.txt"], Out("Directory", "GetFiles", "/Folder", Folder, "/SearchPattern", "a*.txt"));
         Assert.Equal([Folder + "/a.txt", Folder + "/dir/c.txt"],
             Out("Directory", "GetFiles", "/Folder", Folder, "/SearchPattern", "*.txt", "/SearchOption", "AllDirectories").Order());
     }
