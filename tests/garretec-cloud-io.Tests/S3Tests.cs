@@ -28,12 +28,12 @@ public class S3JobTests : JobTests
         FileSystemFactory.S3(new S3Credential { AccessKey = "test", SecretKey = "secret" }, new S3Configuration { ServiceUrl = ServiceUrl });
 
     [Fact]
-    public void DirectoryExistsPastTheFirstThousandKeys()
+    public async Task DirectoryExistsPastTheFirstThousandKeys()
     {
         using var client = new AmazonS3Client("test", "secret", new AmazonS3Config { ServiceURL = ServiceUrl });
         var key = Folder[(Root.Length + 1)..];
-        Task.WaitAll(Enumerable.Range(0, 1000).Select(i => client.PutObjectAsync(new PutObjectRequest
-            { BucketName = BucketName, Key = $"{key}/a/{i:D4}", ContentBody = "" })).ToArray());
+        await Task.WhenAll(Enumerable.Range(0, 1000).Select(i => client.PutObjectAsync(new PutObjectRequest
+            { BucketName = BucketName, Key = $"{key}/a/{i:D4}", ContentBody = "" })));
         Write("z/last.txt", "x");
 
         Assert.Equal((1, "True"), (Run("Directory", "Exists", "/Folder", Folder + "/z") is var r ? (r.Code, r.Out) : default));
