@@ -42,15 +42,18 @@ namespace garretec.cloud.io.AmazonS3
             }
 
 
+            var readWriteTimeout = new TimeSpan(0, 0, 0, 0, configuration.ReadWriteTimeoutMs);
+            var timeout = new TimeSpan(0, 0, 0, 0, configuration.TimeoutMs);
+
             if (string.IsNullOrEmpty(credential.AccessKey))
             {
                 //no explicit credentials (e.g. instance credential) will be used by the SDK.
-                _client = new AmazonS3Client(new AmazonS3Config { Timeout = TimeSpan.FromMilliseconds(configuration.TimeoutMs), ReadWriteTimeout = TimeSpan.FromMilliseconds(configuration.ReadWriteTimeoutMs) });
+                _client = new AmazonS3Client(new AmazonS3Config { Timeout = timeout, ReadWriteTimeout = readWriteTimeout });
             }
             else
             {
                 //Explicit credentials will be used to communicate with AWS
-                _client = new AmazonS3Client(credential.AccessKey, credential.SecretKey, new AmazonS3Config { ServiceURL = configuration.ServiceUrl, Timeout = TimeSpan.FromMilliseconds(configuration.TimeoutMs), ReadWriteTimeout = TimeSpan.FromMilliseconds(configuration.ReadWriteTimeoutMs) });
+                _client = new AmazonS3Client(credential.AccessKey, credential.SecretKey, new AmazonS3Config { ServiceURL = configuration.ServiceUrl, Timeout = timeout, ReadWriteTimeout = readWriteTimeout });
             }
 
             _defaultBucket = credential.DefaultBucket;
