@@ -235,9 +235,9 @@ namespace garretec.cloud.io.AmazonS3
                     return;
                 }
 
-                var objects = await S3Util.FindObjectsWhere(_client, bucket, x => x.Key.StartsWith(key + '/'));
+                var objects = await _client.ListObjectsV2Async(new ListObjectsV2Request { BucketName = bucket, Prefix = key + '/', MaxKeys = 1 });
 
-                result = objects.Any();
+                result = objects.S3Objects.Any();
             });
 
 
