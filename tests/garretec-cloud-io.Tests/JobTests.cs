@@ -36,6 +36,21 @@ public abstract class JobTests
 
     protected (int Code, string Out, string Err) Run(params string[] args) => Cli.Run("", [.. args, .. Credentials]);
 
+    /// <summary>Runs a job from the given working directory, for jobs given relative paths.</summary>
+    protected (int Code, string Out, string Err) RunIn(string directory, params string[] args)
+    {
+        var current = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = directory;
+        try
+        {
+            return Run(args);
+        }
+        finally
+        {
+            Environment.CurrentDirectory = current;
+        }
+    }
+
     protected string Write(string name, string text)
     {
         var path = Folder + "/" + name;
@@ -139,16 +154,7 @@ public abstract class JobTests
         Assert.Equal(0, Run("File", "Download", "/Source", source, "/Destination", dest, "/Overwrite").Code);
         Assert.Equal("second", File.ReadAllText(dest));
 
-        var current = Environment.CurrentDirectory;
-        Environment.CurrentDirectory = Local;
-        try
-        {
-            Assert.Equal(0, Run("File", "Download", "/Source", source, "/Destination", "bare.txt").Code);
-        }
-        finally
-        {
-            Environment.CurrentDirectory = current;
-        }
+        Assert.Equal(0, RunIn(Local, "File", "Download", "/Source", source, "/Destination", "bare.txt").Code);
         Assert.Equal("second", File.ReadAllText(Path.Combine(Local, "bare.txt")));
     }
 

@@ -17,16 +17,7 @@ public class LocalJobTests() : JobTests(Directory.CreateTempSubdirectory().FullN
         Directory.CreateDirectory(Path.Combine(Local, "s", "sub", "s"));
         File.WriteAllText(Path.Combine(Local, "s", "sub", "s", "f.txt"), "deep");
 
-        var current = Environment.CurrentDirectory;
-        Environment.CurrentDirectory = Local;
-        try
-        {
-            Assert.Equal(0, Run("Directory", "Download", "/Source", "s", "/Destination", "d").Code);
-        }
-        finally
-        {
-            Environment.CurrentDirectory = current;
-        }
+        Assert.Equal(0, RunIn(Local, "Directory", "Download", "/Source", "s", "/Destination", "d").Code);
         Assert.Equal("deep", File.ReadAllText(Path.Combine(Local, "d", "sub", "s", "f.txt")));
     }
 }
