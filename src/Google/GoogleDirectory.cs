@@ -69,9 +69,9 @@ public class GoogleDirectory : IGoogleDirectory
             : path.Substring(initialPath.Length)).Split('/');
         for (var i = 0; i < pieces.Length - 1; i++)
         {
-            var sfp = initialPath;
-            for (var j = 0; j < i + 1; j++) sfp += pieces[j] + "/";
-            subFolders.Add(sfp);
+            var subFolder = initialPath;
+            for (var j = 0; j < i + 1; j++) subFolder += pieces[j] + "/";
+            subFolders.Add(subFolder);
         }
 
         return subFolders.ToArray();
@@ -282,8 +282,7 @@ public class GoogleDirectory : IGoogleDirectory
                 .ToList().Select(GoogleUtil.ToWinRelativePath).ToList();
 
             var result = GoogleUtil.WildCardMatch(searchPattern, winPaths).ToList();
-            var paths2 = result.Select(x => GoogleUtil.WinPathToGooglePath(x, path)).ToList().ToArray();
-            return paths2;
+            return result.Select(x => GoogleUtil.WinPathToGooglePath(x, path)).ToArray();
         }
         catch (Exception e)
         {
@@ -344,7 +343,7 @@ public class GoogleDirectory : IGoogleDirectory
             var fileNames = GoogleUtil.WildCardMatch(searchPattern, winPaths).ToList();
 
             // relative to absolute
-            var files = fileNames.Select(x => GoogleUtil.WinPathToGooglePath(x, path)).ToList().ToArray();
+            var files = fileNames.Select(x => GoogleUtil.WinPathToGooglePath(x, path)).ToArray();
             return files;
         }
         catch (Exception e)
@@ -390,8 +389,7 @@ public class GoogleDirectory : IGoogleDirectory
             }
 
             var info = new FsDirectoryInfo();
-            var d = obj!.Updated.GetValueOrDefault(obj.TimeCreated ?? DateTime.Now);
-            info.CreationTimeUtc = d.ToUniversalTime();
+            info.CreationTimeUtc = obj!.Updated.GetValueOrDefault(obj.TimeCreated ?? DateTime.Now).ToUniversalTime();
             info.FullName = GoogleUtil.WinPathToGooglePath(GoogleUtil.ToWinRelativePath(obj.Name), path);
             return info;
         }

@@ -211,13 +211,7 @@ namespace garretec.cloud.io.Google
                     }
                 }
 
-                var bits = objects.ToList();
-                var list = bits
-                    .Where(x => x.Name == file)
-                    .ToList();
-                var exists = list.Count == 1;
-
-                return exists;
+                return objects.Count(x => x.Name == file) == 1;
             }
             catch (Exception ex)
             {

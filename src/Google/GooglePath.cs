@@ -56,8 +56,7 @@ namespace garretec.cloud.io.Google
         public void Parse(string path, out string cloud, out string bucket, out string key)
         {
             cloud = GoogleUtil.GoogleIdentifierNoColon2;
-            string kout;
-            GoogleUtil.ParseKey(path, out kout, out bucket, out key);
+            GoogleUtil.ParseKey(path, out _, out bucket, out key);
         }
     }
 }

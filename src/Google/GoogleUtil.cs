@@ -48,9 +48,7 @@ namespace garretec.cloud.io.Google
 
         public static bool IsGoogle(string path)
         {
-            var v1 = IsGoogleV2(path);
-            var v2 = IsGoogleV1(path);
-            return v1 || v2;
+            return IsGoogleV2(path) || IsGoogleV1(path);
         }
 
         private static bool IsGoogleV1(string path)
@@ -368,9 +366,8 @@ namespace garretec.cloud.io.Google
 
             if (searchPattern.EndsWith("*"))
             {
-                var where = inQuery.Where(x => (Path.GetFileName(x.Replace("\\", "/")) ?? "").StartsWith(strippedSearchPattern));
-                return where;
                 //two*   //file name starts with two
+                return inQuery.Where(x => (Path.GetFileName(x.Replace("\\", "/")) ?? "").StartsWith(strippedSearchPattern));
             }
 
             if (!searchPattern.Contains("*"))
