@@ -407,12 +407,12 @@ namespace garretec.cloud.io.AmazonS3
                 result = new FsDirectoryInfo
                          { FullName = path, CreationTimeUtc = DateTime.MinValue };
 
-                string nextContinuationToken = null;
+                string startAfter = null;
 
                 while (true)
                 {
                     var resp = await _client.ListObjectsV2Async(new ListObjectsV2Request
-                    { BucketName = bucket, StartAfter = nextContinuationToken });
+                    { BucketName = bucket, StartAfter = startAfter });
 
                     if (!resp.S3Objects.Any())
                         break;
@@ -423,7 +423,7 @@ namespace garretec.cloud.io.AmazonS3
                             result.CreationTimeUtc = s3.LastModified.ToUniversalTime();
                     }
 
-                    nextContinuationToken = resp.S3Objects.Last().Key;
+                    startAfter = resp.S3Objects.Last().Key;
                 }
             });
 
@@ -443,9 +443,9 @@ namespace garretec.cloud.io.AmazonS3
                 {
                     S3Util.ParseKey(path, out _, out var bucket, out var key);
 
-                    var result2 = await _client.GetBucketLocationAsync(bucket);
+                    var response = await _client.GetBucketLocationAsync(bucket);
 
-                    result = string.IsNullOrWhiteSpace(result2.Location.Value) ? RegionEndpoint.USEast1.SystemName : result2.Location.Value;
+                    result = string.IsNullOrWhiteSpace(response.Location.Value) ? RegionEndpoint.USEast1.SystemName : response.Location.Value;
                 }
                 catch
                 {
