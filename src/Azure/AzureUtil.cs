@@ -208,21 +208,21 @@ namespace garretec.cloud.io.Azure
 
             var str = inputKey.Substring(5, inputKey.Length - 5);
             var delim = str.Contains("\\") ? "\\" : "/";
-            var container = str.Split(new []{delim}, StringSplitOptions.RemoveEmptyEntries);  
-            if (container.Length == 0)
+            var elements = str.Split(new []{delim}, StringSplitOptions.RemoveEmptyEntries);  
+            if (elements.Length == 0)
             {
                 throw new ArgumentException("inputKey is not in legal format AZ://container/folder");
             }
 
-            if (container.Length == 1)
+            if (elements.Length == 1)
             {
-                outputContainerName = container[0];
+                outputContainerName = elements[0];
                 outputBlobName = string.Empty;
                 return;
             }
 
-            outputContainerName = container[0];
-            var startIndex = container[0].Length + 1; 
+            outputContainerName = elements[0];
+            var startIndex = elements[0].Length + 1; 
             outputBlobName = str.Substring(startIndex, str.Length - startIndex);
         }
         #endregion

@@ -63,9 +63,7 @@ namespace garretec.cloud.io.Cloud
 
 		public void Download(string sourcePath, string destPath)
 		{
-			var d = Route(sourcePath);
-
-			d.Download(sourcePath, destPath);
+			Route(sourcePath).Download(sourcePath, destPath);
 		}
 
 		public void CreateDirectory(string path)
