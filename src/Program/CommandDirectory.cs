@@ -62,7 +62,7 @@ namespace garretec.cloud.io.Program
 
             Credential.Assign(areaPath, arguments, _cloudFileSystem);
 
-            long result = 0; //return 0 is all ascii good
+            int result = 0; //return 0 is all ascii good
 
             switch (arguments.Subcommand)
             {
@@ -148,7 +148,7 @@ namespace garretec.cloud.io.Program
                     throw new ArgumentException($"unrecognized subcommand:{arguments.Subcommand}");
             }
 
-            return (int)result;
+            return result;
         }
 
         private bool ValidateArg(string value, string name)

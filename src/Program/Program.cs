@@ -41,7 +41,7 @@ namespace garretec.cloud.io.Program
 
         public static int RunCommand(Arguments arguments)
         {
-            long result = 0; //return 0 is all ascii good
+            int result = 0; //return 0 is all ascii good
 
             switch (arguments.Command)
             {
@@ -65,7 +65,7 @@ namespace garretec.cloud.io.Program
                     throw new ArgumentException($"unrecognized command:{arguments.Command}");
             }
 
-            return (int)result;
+            return result;
         }
 
         private static string GetVersion()
