@@ -85,7 +85,7 @@ namespace garretec.cloud.io.Program
                     );
 					result = exists ? 1 : 0;
 
-					_log.Debug($"result: {exists}");
+					_log?.Debug($"result: {exists}");
 					Console.Write(exists);
                 break;
 
@@ -119,9 +119,9 @@ namespace garretec.cloud.io.Program
                         arguments.Folder
                     );
 
-					_log.Debug("result:");
-					_log.Debug(info.CreationTimeUtc);
-					_log.Debug(info.FullName);
+					_log?.Debug("result:");
+					_log?.Debug(info.CreationTimeUtc);
+					_log?.Debug(info.FullName);
 					
 
 					Console.WriteLine(info.CreationTimeUtc);
@@ -133,7 +133,7 @@ namespace garretec.cloud.io.Program
                     var region = _cloudFileSystem.Directory.GetRegion(
                         arguments.Folder
                     );
-					_log.Debug("result: " + region);
+					_log?.Debug("result: " + region);
 
 					Console.Write(region);
                     break;

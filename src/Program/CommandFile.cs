@@ -118,7 +118,7 @@ namespace garretec.cloud.io.Program
                     );
 					result = exists ? 1 : 0;
 
-					_log.Debug($"result: {exists}");
+					_log?.Debug($"result: {exists}");
 					Console.Write(exists);
                 break;
 
@@ -133,10 +133,10 @@ namespace garretec.cloud.io.Program
                         arguments.File
                     );
 
-					_log.Debug("result:");
-					_log.Debug(info.CreationTimeUtc);
-					_log.Debug(info.FullName);
-					_log.Debug(info.Length);
+					_log?.Debug("result:");
+					_log?.Debug(info.CreationTimeUtc);
+					_log?.Debug(info.FullName);
+					_log?.Debug(info.Length);
 
 					Console.WriteLine(info.CreationTimeUtc);
                     Console.WriteLine(info.FullName);
@@ -147,7 +147,7 @@ namespace garretec.cloud.io.Program
                     var readBytes = Convert.ToBase64String(_cloudFileSystem.File.ReadAllBytes(
                         arguments.File
                     ));
-					_log.Debug("result: " + readBytes);
+					_log?.Debug("result: " + readBytes);
 
 					Console.Write(readBytes);
                 break;
@@ -165,7 +165,7 @@ namespace garretec.cloud.io.Program
 							arguments.Encoding
 						);
 
-					_log.Debug("result: " + readText);
+					_log?.Debug("result: " + readText);
 
 					Console.Write(readText);
                 break;

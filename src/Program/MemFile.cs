@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.MemoryMappedFiles;
+using System.Text;
 using System.Threading;
 
 namespace garretec.cloud.io.Program
@@ -55,7 +56,7 @@ namespace garretec.cloud.io.Program
 
                 var mm = MemoryMappedFile.CreateNew(
                     name
-                    , content.Length
+                    , Math.Max(1, Encoding.UTF8.GetByteCount(content)) //the writer below writes UTF-8; a map needs at least one byte
                 );
 
                 using (var s = mm.CreateViewStream())

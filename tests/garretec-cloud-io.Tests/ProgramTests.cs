@@ -72,4 +72,15 @@ public class ProgramTests
         Assert.Equal(-1, code);
         Assert.Contains("unhandled error", err);
     }
+
+    [Fact]
+    public void CommandsBuiltWithoutALogStillRunTheirJob()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var path = Path.Combine(folder, "a.txt");
+        File.WriteAllText(path, "x");
+
+        Assert.Equal(1, new Program.CommandFile().Run(new Program.Arguments(["File", "Exists", "/File", path])));
+        Assert.Equal(1, new Program.CommandDirectory().Run(new Program.Arguments(["Directory", "Exists", "/Folder", folder])));
+    }
 }
