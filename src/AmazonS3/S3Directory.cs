@@ -101,11 +101,11 @@ namespace garretec.cloud.io.AmazonS3
 
                 try
                 {
-                    _ = await _client.GetObjectAsync(new GetObjectRequest
+                    (await _client.GetObjectAsync(new GetObjectRequest
                     {
                         BucketName = bucket,
                         Key = key,
-                    });
+                    })).Dispose();
                 }
                 catch (AmazonS3Exception ex) when (ex.StatusCode == HttpStatusCode.NotFound)
                 {

@@ -50,9 +50,14 @@ namespace garretec.cloud.io.Google
                     {
                         client.DownloadObject(bucket, file, destFileStream);
                     }
-                    catch (System.ArgumentException ex)
+                    catch (Exception ex)
                     {
-                        throw new GoogleApiException("", "argexception", ex);
+                        // leave no empty or partial file behind
+                        destFileStream.Dispose();
+                        File.Delete(destFileName);
+                        if (ex is System.ArgumentException)
+                            throw new GoogleApiException("", "argexception", ex);
+                        throw;
                     }
                 }
             }
@@ -124,7 +129,7 @@ namespace garretec.cloud.io.Google
                 var file = GoogleUtil.ToGoogleFile(objectName);
                 bucket = string.IsNullOrEmpty(bucket) ? _defaultBucket : bucket;
 
-                using (var source = new FileStream(sourceFileName, FileMode.Open))
+                using (var source = new FileStream(sourceFileName, FileMode.Open, FileAccess.Read))
                 {
                     try
                     {

@@ -145,6 +145,8 @@ public abstract class JobTests
         var source = Write("down.txt", "first");
         var dest = Path.Combine(Local, "sub", "down.txt");
 
+        Assert.Equal(-1, Run("File", "Download", "/Source", Folder + "/missing.txt", "/Destination", dest).Code);
+        Assert.False(File.Exists(dest));
         Assert.Equal(0, Run("File", "Download", "/Source", source, "/Destination", dest).Code);
         Assert.Equal("first", File.ReadAllText(dest));
 
